@@ -221,9 +221,9 @@ namespace AlviRo.Phone.Tools
 					settings.DtdProcessing = DtdProcessing.Ignore;
 					settings.XmlResolver = null;
 					XPathDocument doc = new XPathDocument(XmlReader.Create(reader, settings));
-					// Expects an un-namespaced root "App"; otherwise this is null and the reads
-					// below throw.
-					XPathNavigator rootNavigator = doc.CreateNavigator().SelectSingleNode("/App");
+					// Finds the un-namespaced "App" element wherever it stands, as Utils does; without
+					// one this is null and the reads below throw.
+					XPathNavigator rootNavigator = doc.CreateNavigator().SelectSingleNode("//App");
 
 					// The Guid constructor throws FormatException unless ProductID is in a GUID
 					// format.
