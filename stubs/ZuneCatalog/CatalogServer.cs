@@ -48,7 +48,7 @@ namespace ZuneCatalog
                     {
                         Answer(client.GetStream());
                     }
-                    catch (IOException)
+                    catch (Exception)
                     {
                     }
                 }
