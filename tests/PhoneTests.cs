@@ -159,6 +159,19 @@ namespace AlviRo.Tests
             return new DatastoreManager(0).GetPlatform(new ObjectId(info.PlatformId)).GetDevice(new ObjectId(info.DeviceId));
         }
 
+        /// <summary>
+        /// Whether the device, which the install must have left disconnected, holds the app.
+        /// </summary>
+        bool InstalledOnDisconnected(DeviceInfo info)
+        {
+            Device device = Find(info);
+            Assert.False(device.IsConnected());
+            device.Connect();
+            bool installed = device.IsApplicationInstalled(id);
+            device.Disconnect();
+            return installed;
+        }
+
         [Fact]
         public void InstallReplacesAnInstalledCopyAndDisconnects()
         {
@@ -168,11 +181,7 @@ namespace AlviRo.Tests
             string xap = AppXap();
             Utils.InstallApplication(devices[0], id, new Version(7, 1), "apps.normal", null, xap);
             Utils.InstallApplication(devices[0], id, new Version(7, 1), "apps.normal", null, xap);
-            Device device = Find(devices[0]);
-            Assert.False(device.IsConnected());
-            device.Connect();
-            Assert.True(device.IsApplicationInstalled(id));
-            device.Disconnect();
+            Assert.True(InstalledOnDisconnected(devices[0]));
         }
 
         [Fact]
@@ -181,11 +190,7 @@ namespace AlviRo.Tests
             DeviceInfo phone = Utils.GetDevices()[1];
             Exception refused = Assert.Throws<Exception>(() => Utils.InstallApplication(phone, id, new Version(8, 0), "apps.normal", null, AppXap("8.0")));
             Assert.Equal("This application targets a newer Windows Phone platform than the device runs.", refused.Message);
-            Device device = Find(phone);
-            Assert.False(device.IsConnected());
-            device.Connect();
-            Assert.False(device.IsApplicationInstalled(id));
-            device.Disconnect();
+            Assert.False(InstalledOnDisconnected(phone));
         }
 
         [Fact]
