@@ -208,7 +208,7 @@ namespace AlviRo.Tests
         static XmlDocument ManifestDocument()
         {
             string path = Path.Combine(RegFileAssociationTests.TempDir(), "WMAppManifest.xml");
-            File.WriteAllText(path, string.Format(Manifest, Guid.Empty, "7.1").Replace(" xmlns=\"http://schemas.microsoft.com/windowsphone/2009/deployment\"", ""));
+            File.WriteAllText(path, string.Format(Manifest, Guid.Empty, "7.1"));
             return ManifestHelper.GetDocumentFromPath(path);
         }
 
@@ -222,7 +222,7 @@ namespace AlviRo.Tests
             ManifestHelper.ChangeAttributeValue(doc, "Tasks/DefaultTask", "Name", "_main");
             ManifestHelper.DeleteAttribueAnyWhereUnderApp(doc, "IconPath", "None");
             ManifestHelper.DeleteAttribueAnyWhereUnderApp(doc, "", "Genre");
-            ManifestHelper.ChangNodeValue(doc, "Deployment/App/IconPath", "Icon.png");
+            ManifestHelper.ChangNodeValue(doc, "//App/IconPath", "Icon.png");
 
             Assert.True(ManifestHelper.IsAttributeEqulValue(doc, "", "HubType", "1"));
             Assert.True(ManifestHelper.IsAttributeEqulValue(doc, "Tasks/DefaultTask", "ActivationPolicy", "Resume"));
@@ -242,7 +242,7 @@ namespace AlviRo.Tests
             ManifestHelper.CreateAttributeInApp(doc, "Title", "Twice");
             Assert.Equal(before, doc.OuterXml);
             Assert.False(ManifestHelper.IsAttributeEqulValue(doc, "", "Missing", ""));
-            Assert.Throws<NullReferenceException>(() => ManifestHelper.ChangNodeValue(doc, "Deployment/App/Missing", "x"));
+            Assert.Throws<NullReferenceException>(() => ManifestHelper.ChangNodeValue(doc, "//App/Missing", "x"));
 
             // A document without App leaves nothing to change.
             XmlDocument empty = new XmlDocument();

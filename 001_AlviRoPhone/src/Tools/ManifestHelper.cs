@@ -17,7 +17,7 @@ namespace AlviRo.Phone.Tools
         }
 
         /// <summary>
-        /// Adds the attribute on Deployment/App; if App is missing or the attribute exists, the
+        /// Adds the attribute on App wherever it stands; if App is missing or the attribute exists, the
         /// exception is swallowed and nothing changes.
         /// </summary>
         public static void CreateAttributeInApp(XmlDocument document, string attributeName, string value)
@@ -25,7 +25,7 @@ namespace AlviRo.Phone.Tools
             try
             {
                 XPathNavigator navigator = document.CreateNavigator();
-                XPathNavigator appnav = navigator.SelectSingleNode("Deployment/App");
+                XPathNavigator appnav = navigator.SelectSingleNode("//App");
 
                 appnav.CreateAttribute(string.Empty, attributeName, string.Empty, value);
             }
@@ -43,7 +43,7 @@ namespace AlviRo.Phone.Tools
             try
             {
                 XPathNavigator navigator = document.CreateNavigator();
-                XPathNavigator appnav = navigator.SelectSingleNode("Deployment/App");
+                XPathNavigator appnav = navigator.SelectSingleNode("//App");
                 string[] paths = nodePath.Split('/');
 
                 foreach (string t in paths)
@@ -79,7 +79,7 @@ namespace AlviRo.Phone.Tools
         public static void CreateAttributeInTask(XmlDocument document, string attributeName, string value)
         {
             XPathNavigator navigator = document.CreateNavigator();
-            XPathNavigator appnav = navigator.SelectSingleNode("Deployment/App");
+            XPathNavigator appnav = navigator.SelectSingleNode("//App");
             appnav.MoveToChild("Tasks", string.Empty);
             appnav.MoveToChild("DefaultTask", string.Empty);
 
@@ -94,7 +94,7 @@ namespace AlviRo.Phone.Tools
         /// </summary>
         public static XmlNode GetNodeUnderApp(XmlDocument document, string nodePath)
         {
-            XmlNode node = document.SelectSingleNode("Deployment/App");
+            XmlNode node = document.SelectSingleNode("//App");
             string[] paths = nodePath.Split('/');
 
             for (int i = 0; i < paths.Length; i++)
