@@ -2,9 +2,12 @@ using System;
 using System.Globalization;
 using System.IO;
 using System.IO.Compression;
+using System.Linq;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Xml;
+using System.Xml.XPath;
 using AlviRo.Phone.Tools;
 using Microsoft.SmartDevice.Connectivity;
 using Xunit;
@@ -92,7 +95,8 @@ namespace AlviRo.Tests
             Assert.True(app.IsFromMarketPlace);
             Assert.Equal(new[] { "Market App", "Seller", "Bought", "ApplicationIcon.png", "Games", "2.0", "2 KB", "WP" },
                 new[] { app.Name, app.Author, app.Description, app.Icon, app.Category, app.Version, app.PackageSize, app.ClientTypes });
-            Assert.Equal(Path.Combine(cache, Guid.Empty.ToString()), app.FilePath);
+            // Without a ProductID it keeps its own folder rather than one shared by all such packages.
+            Assert.Equal(Path.Combine(cache, "market"), app.FilePath);
         }
 
         [Fact]
@@ -244,10 +248,36 @@ namespace AlviRo.Tests
             Assert.False(ManifestHelper.IsAttributeEqulValue(doc, "", "Missing", ""));
             Assert.Throws<NullReferenceException>(() => ManifestHelper.ChangNodeValue(doc, "//App/Missing", "x"));
 
-            // A document without App leaves nothing to change.
+            // A document without App leaves nothing to compare or change.
             XmlDocument empty = new XmlDocument();
             empty.LoadXml("<Deployment />");
+            Assert.False(ManifestHelper.IsAttributeEqulValue(empty, "Tasks", "Name", ""));
             Assert.Throws<NullReferenceException>(() => ManifestHelper.DeleteAttribueAnyWhereUnderApp(empty, "Tasks", "Name"));
+        }
+
+        /// <summary>
+        /// Walks from the start node through the internal RegistrationHelper; a walk that does not
+        /// return fails instead of hanging the run.
+        /// </summary>
+        static string Navigate(string method, string start, params object[] paths)
+        {
+            XPathNavigator nav = new XPathDocument(new StringReader("<Root><A><C /><D /></A></Root>")).CreateNavigator().SelectSingleNode(start);
+            var walk = typeof(Utils).Assembly.GetType("AlviRo.Phone.XmlPaths.RegistrationHelper").GetMethod(method);
+            Assert.True(Task.Run(() => walk.Invoke(null, new object[] { nav }.Concat(paths).ToArray())).Wait(5000), method + " hangs");
+            return nav.Name;
+        }
+
+        [Fact]
+        public void RegistrationHelperStopsWhereThePathCannotGoOn()
+        {
+            // No ancestor is named in the path: the walk stops at the root.
+            Assert.Equal("", Navigate("NavigateToPath", "//C", "X/Y"));
+            Assert.Equal("", Navigate("NavigateOrInsertPath", "//C", "X/Y", "X/Y"));
+            // A child missing from both paths stops the walk where it is, not under the wrong parent.
+            Assert.Equal("A", Navigate("NavigateToPath", "/Root", "Root/A/B/C"));
+            Assert.Equal("A", Navigate("NavigateOrInsertPath", "/Root", "Root/A/B/C", "Root/A/E/C"));
+            // The fallback segment is taken, and the walk ends with the segments.
+            Assert.Equal("D", Navigate("NavigateOrInsertPath", "/Root", "Root/A/B", "Root/A/D"));
         }
 
         [Fact]

@@ -59,8 +59,7 @@ namespace AlviRo.Phone.Tools
         }
 
         /// <summary>
-        /// Throws if the resolved node is not an element, for example the document node when App is
-        /// absent.
+        /// Throws if the resolved node is not an element, or null when App is absent.
         /// </summary>
         public static void DeleteAttribueAnyWhereUnderApp(XmlDocument document, string nodePath, string attributeName)
         {
@@ -89,15 +88,14 @@ namespace AlviRo.Phone.Tools
 
         /// <summary>
         /// Unmatched segments are skipped rather than failing, so the result may be App itself or a
-        /// shallower node; returns null only if App is missing and nodePath has no segments to
-        /// search.
+        /// shallower node; returns null if App is missing.
         /// </summary>
         public static XmlNode GetNodeUnderApp(XmlDocument document, string nodePath)
         {
             XmlNode node = document.SelectSingleNode("//App");
             string[] paths = nodePath.Split('/');
 
-            for (int i = 0; i < paths.Length; i++)
+            for (int i = 0; node != null && i < paths.Length; i++)
             {
                 foreach (XmlNode child in node.ChildNodes)
                 {

@@ -144,11 +144,12 @@ namespace AlviRo.Phone.Tools
             request.Method = "GET";
             try
             {
-                WebResponse res = request.GetResponse();
-                var reader = new StreamReader(res.GetResponseStream(), Encoding.UTF8);
-                string str = reader.ReadToEnd();
-                reader.Close();
-                res.Close();
+                string str;
+                using (WebResponse res = request.GetResponse())
+                using (var reader = new StreamReader(res.GetResponseStream(), Encoding.UTF8))
+                {
+                    str = reader.ReadToEnd();
+                }
 
                 return LoadApplicationInfoFromString(str, appId, true);
             }
@@ -164,12 +165,12 @@ namespace AlviRo.Phone.Tools
             {
                 var request = (HttpWebRequest)WebRequest.Create(imgFilePath);
                 request.Method = "GET";
-                WebResponse response = request.GetResponse();
-                Stream stream = response.GetResponseStream();
-                byte[] body = ReadResponseBody(stream);
-
-                stream.Close();
-                response.Close();
+                byte[] body;
+                using (WebResponse response = request.GetResponse())
+                using (Stream stream = response.GetResponseStream())
+                {
+                    body = ReadResponseBody(stream);
+                }
                 // Overwrites any existing file at saveFilePath.
                 using (var bw = new BinaryWriter(new StreamWriter(saveFilePath, false).BaseStream))
                 {

@@ -79,17 +79,22 @@ namespace AlviRo.Phone.Tools
                 throw new Exception(string.Format(CultureInfo.CurrentUICulture, Resources.XapNotSupportedOnDevice));
             }
 
-            if (device.IsApplicationInstalled(appGuid))
+            try
             {
-                device.GetApplication(appGuid).Uninstall();
+                if (device.IsApplicationInstalled(appGuid))
+                {
+                    device.GetApplication(appGuid).Uninstall();
+                }
+
+                // The same GUID is passed as both the product and the instance identifier.
+                device.InstallApplication(appGuid, appGuid, applicationGenre, iconFile, xapFile);
             }
-
-            // The same GUID is passed as both the product and the instance identifier.
-            device.InstallApplication(appGuid, appGuid, applicationGenre, iconFile, xapFile);
-
-            // Reached only when every call above returns; an exception from any of them leaves the
-            // device connected.
-            device.Disconnect();
+            finally
+            {
+                // Also reached when the uninstall or install throws, so the device is never left
+                // connected.
+                device.Disconnect();
+            }
         }
 
 
@@ -318,6 +323,7 @@ namespace AlviRo.Phone.Tools
                     // GetTempFileName creates an empty file, which FileMode.Create then
                     // overwrites. The caller owns the returned file; nothing here deletes it.
                     string tempFilePath = Path.GetTempFileName();
+                    using (stream)
                     using (FileStream tempFile = new FileStream(tempFilePath, FileMode.Create))
                     {
                         stream.CopyTo(tempFile);
@@ -356,6 +362,7 @@ namespace AlviRo.Phone.Tools
 
                     // The caller owns and must remove the returned temporary file.
                     string tempFilePath = Path.GetTempFileName();
+                    using (stream)
                     using (FileStream tempFile = new FileStream(tempFilePath, FileMode.Create))
                     {
                         stream.CopyTo(tempFile);
@@ -393,6 +400,7 @@ namespace AlviRo.Phone.Tools
 
                     // The caller owns and must remove the returned temporary file.
                     string tempFilePath = Path.GetTempFileName();
+                    using (stream)
                     using (FileStream tempFile = new FileStream(tempFilePath, FileMode.Create))
                     {
                         stream.CopyTo(tempFile);

@@ -182,8 +182,10 @@ namespace AlviRo.Phone.Tools
             string folder = CopyFilesToCache(file, AppName);
 
             // The result is ignored. Guid is set only by the WMAppManifest.xml branch, so a
-            // Marketplace-only package keeps its previous Guid.
+            // Marketplace-only package has none and stays in its AppName folder.
             ReadManifest(folder);
+            if (Guid == Guid.Empty)
+                return;
             string renamedFolder = Path.Combine(WP7Program.DIR_XAP_CACHE, Guid.ToString());
 
             // delete target folder if already exists
@@ -212,8 +214,8 @@ namespace AlviRo.Phone.Tools
 			{ // standard app
 				using (StreamReader reader = new StreamReader(manifestFile))
 				{
-					// Backing fields are written directly here, so no PropertyChanged events fire
-					// and the Name resource lookup is not run.
+					// Backing fields are written directly here, so no PropertyChanged events fire;
+					// only Name goes through its setter, which resolves a title held in a resource dll.
 					_isFromMarketPlace = false;
 					XmlReaderSettings settings = new XmlReaderSettings();
 					// DTDs are ignored and no resolver is set, so parsing never fetches external
@@ -228,7 +230,7 @@ namespace AlviRo.Phone.Tools
 					// The Guid constructor throws FormatException unless ProductID is in a GUID
 					// format.
 					this.Guid = new Guid(rootNavigator.GetAttribute("ProductID", string.Empty));
-					_name = rootNavigator.GetAttribute("Title", string.Empty);
+					Name = rootNavigator.GetAttribute("Title", string.Empty);
 
 					// XPathNavigator.ToString returns the text value of the IconPath element.
 					_iconPath = rootNavigator.SelectSingleNode("IconPath").ToString();
@@ -338,8 +340,8 @@ namespace AlviRo.Phone.Tools
 		{
             MemoryStream ms = null;
 
-            // FilePath is opened as the archive.
-            ZipStorer zip = ZipStorer.Open(FilePath, FileAccess.Read);
+            // The copy of the package that CopyFilesToCache keeps in FilePath is opened as the archive.
+            ZipStorer zip = ZipStorer.Open(Path.Combine(FilePath, "source.xap"), FileAccess.Read);
             List<ZipStorer.ZipFileEntry> dir = zip.ReadCentralDir();
 
             foreach (ZipStorer.ZipFileEntry entry in dir)
@@ -471,7 +473,7 @@ namespace AlviRo.Phone.Tools
 							string[] tk = _name.Substring(1).Split(",".ToCharArray());
 							string file = Path.Combine(FilePath, tk[0]);
 							// Throws for ids above 65535 or non-numeric text; the catch below
-							// swallows it, leaving the raw value in _name with no notification.
+							// keeps the raw value in _name and still notifies it.
 							ushort stringId = Convert.ToUInt16(tk[1].Substring(1));
 							if (File.Exists(file))
 							{
@@ -485,20 +487,20 @@ namespace AlviRo.Phone.Tools
                                             // TryGetValue writes the resolved string straight into
                                             // _name.
                                             resource.Strings.TryGetValue(stringId, out _name);
-                                            // Returning here skips OnPropertyChanged, so a name
-                                            // resolved from a dll raises no notification.
-                                            return;
+                                            // The resolved name is notified below like any other.
+                                            break;
                                         }
                                     }
                                 }
 							}
 						}
-						// Reached when the value is not a resource reference or the id is not
-						// found; the raw value is kept.
+						// Reached with the resolved name, or with the raw value when it is not a
+						// resource reference or the id is not found.
 						OnPropertyChanged("Name");
 					}
 					catch (Exception)
 					{
+						OnPropertyChanged("Name");
 					}
 				}
 			}

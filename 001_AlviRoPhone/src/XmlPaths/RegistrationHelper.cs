@@ -17,8 +17,7 @@ namespace AlviRo.Phone.XmlPaths
             int index = folders.Length - 1;
             string lastNodeName = folders[folders.Length - 1];
             bool breakFlag = false;
-            // Never stops if no ancestor matches any segment, since MoveToParent stops at the
-            // root.
+            // Stops at the root if no ancestor matches any segment.
             while (!breakFlag)
             {
                 for (int i = folders.Length - 1; i >= 0; i--)
@@ -30,11 +29,11 @@ namespace AlviRo.Phone.XmlPaths
                         break;
                     }
                 }
-                if (!breakFlag)
-                    nav.MoveToParent();
+                if (!breakFlag && !nav.MoveToParent())
+                    return;
             }
 
-            // If a child can never be found, the swallowed exception keeps the loop going.
+            // Stops at the deepest node reached when a child is missing or the segments run out.
             while (nav.Name != lastNodeName)
             {
                 try
@@ -48,11 +47,12 @@ namespace AlviRo.Phone.XmlPaths
                         {
                             folders[index + 1] = "path";
                         }
-                        nav.MoveToChild(folders[index + 1], string.Empty);
+                        if (!nav.MoveToChild(folders[index + 1], string.Empty))
+                            return;
                         ++index;
                     }
                 }
-                catch { }
+                catch { return; }
             }
         }
 
@@ -77,8 +77,8 @@ namespace AlviRo.Phone.XmlPaths
                         break;
                     }
                 }
-                if (!breakFlag)
-                    nav.MoveToParent();
+                if (!breakFlag && !nav.MoveToParent())
+                    return;
             }
             while (nav.Name != lastNodeName)
             {
@@ -89,11 +89,12 @@ namespace AlviRo.Phone.XmlPaths
                     else
                     {
                         string[] copyFolders = tmpStr.Split('/');
-                        nav.MoveToChild(copyFolders[index + 1], string.Empty);
+                        if (!nav.MoveToChild(copyFolders[index + 1], string.Empty))
+                            return;
                         ++index;
                     }
                 }
-                catch { }
+                catch { return; }
             }
         }
     }
