@@ -167,7 +167,7 @@ namespace AlviRo.USBTools
                 // devices are listed, across all setup classes. The enumerator string narrows the
                 // list to that bus.
                 classGuid = NativeMethods.SetupDiGetClassDevs(IntPtr.Zero, sguid, IntPtr.Zero, 6); // DIGCF_PRESENT | DIGCF_ALLCLASSES
-                if (classGuid.ToInt32() == INVALID_HANDLE_VALUE)
+                if (classGuid.ToInt64() == INVALID_HANDLE_VALUE)
                     return false;
 
                 bool hasNext = true;
@@ -234,7 +234,7 @@ namespace AlviRo.USBTools
                                     {
                                         // Read the port name from the device's hardware registry key
                                         IntPtr hDevRegKey = NativeMethods.SetupDiOpenDevRegKey(classGuid, ref info, 1, 0x0, 1, 0x20019); // DICS_FLAG_GLOBAL, DIREG_DEV, KEY_READ
-                                        if (hDevRegKey.ToInt32() == INVALID_HANDLE_VALUE)
+                                        if (hDevRegKey.ToInt64() == INVALID_HANDLE_VALUE)
                                             break;
                                         uint type2;
                                         StringBuilder sb = new StringBuilder(MAX_STRING);
@@ -287,7 +287,7 @@ namespace AlviRo.USBTools
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Dispose()
         {
-            m_deviceEventHandle = IntPtr.Zero;
+            RegisterForDeviceChange(false, IntPtr.Zero);
             GC.Collect();
         }
 

@@ -44,7 +44,7 @@ static device_set sets[SLOTS];
 static char *keys[SLOTS];
 static int notifications[SLOTS];
 
-/* Handles stay small numbers: the managed side reads them with IntPtr.ToInt32. */
+/* Handles stay small numbers, as no caller needs them to be real addresses. */
 #define SET_HANDLE(i) ((intptr_t)(i) + 1)
 #define KEY_HANDLE(i) ((intptr_t)(i) + 0x100)
 #define NOTIFICATION_HANDLE(i) ((intptr_t)(i) + 0x200)
