@@ -68,7 +68,9 @@ namespace AlviRo.Tests
             Assert.Equal("\"" + Dir + "AlviRo.exe\" \"%1\"", Read(@"AlviRo\shell\open\command"));
             Assert.Equal(Dir + "Icons\\xapIcon.ico", Read(@"AlviRo\DefaultIcon"));
             Assert.Equal("alviro.xap", Read(".xap"));
-            Assert.True(File.Exists(Path.Combine(Home, ".mono/registry/CurrentUser/software/microsoft/windows/currentversion/explorer/fileexts/.xap/userchoice/values.xml")));
+            // The user's choice names the ProgID that the program registered.
+            Assert.Contains(">alviro.xap<", File.ReadAllText(Path.Combine(Home, ".mono/registry/CurrentUser/software/microsoft/windows/currentversion/explorer/fileexts/.xap/userchoice/values.xml")));
+            Assert.Equal(Read(@"AlviRo\shell\open\command"), Read(@"alviro.xap\shell\open\command"));
         }
 
         [Fact]
@@ -76,6 +78,8 @@ namespace AlviRo.Tests
         {
             Registry.ClassesRoot.DeleteSubKeyTree("AlviRo", false);
             Assert.False(CheckInProgramFolder());
+            // The check only reads: it leaves no empty key behind.
+            Assert.Null(Registry.ClassesRoot.OpenSubKey("AlviRo"));
             RunProgram();
             Assert.True(CheckInProgramFolder());
         }

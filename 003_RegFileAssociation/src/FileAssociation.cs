@@ -18,22 +18,20 @@ namespace RegFileAssociation
             // Starts as associated; any mismatched value below flips it to false.
             bool bResult = true;
 
-            // CreateSubKey is used for reading, so a check on a clean machine creates empty keys;
-            // their default values come back null, convert to an empty string and make the result
+            // The values are only read, each key opened and closed by Registry.GetValue; a key missing
+            // on a clean machine gives null, which converts to an empty string and makes the result
             // false.
-            RegistryKey alviroRegKey = Registry.ClassesRoot.CreateSubKey("AlviRo");
             // The comparison is exact, so moving the install folder makes this report not
             // associated until the association is run again.
-            if (Convert.ToString(alviroRegKey.CreateSubKey("DefaultIcon").GetValue(null)) != ICONPATH)
+            if (Convert.ToString(Registry.GetValue(@"HKEY_CLASSES_ROOT\AlviRo\DefaultIcon", null, null)) != ICONPATH)
             {
                 bResult = false;
             }
 
-            if (Convert.ToString(alviroRegKey.CreateSubKey("shell").CreateSubKey("open").CreateSubKey("command").GetValue(null)) != EXTENDPATH)
+            if (Convert.ToString(Registry.GetValue(@"HKEY_CLASSES_ROOT\AlviRo\shell\open\command", null, null)) != EXTENDPATH)
             {
                 bResult = false;
             }
-            alviroRegKey.Close();
             return bResult;
         }
 
@@ -51,7 +49,10 @@ namespace RegFileAssociation
             }
         }
 
-        private const string PROGID = "AlviRo.exe";
+        /// <summary>
+        /// The ProgID that .xap names and SetAlviRoXap registers.
+        /// </summary>
+        private const string PROGID = "alviro.xap";
 
         /// <summary>
         /// The executable path is quoted so a base directory containing spaces still works.

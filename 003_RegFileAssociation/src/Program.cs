@@ -1,3 +1,4 @@
+using System;
 using System.Security.AccessControl;
 
 namespace RegFileAssociation
@@ -6,14 +7,16 @@ namespace RegFileAssociation
     {
         static void Main(string[] args)
         {
-            // Every exception is swallowed, so a failed registration, for example from missing
-            // rights to write under ClassesRoot, ends silently like a successful one.
+            // A failed registration, for example from missing rights to write under ClassesRoot, is
+            // reported and ends with exit code 1.
             try
             {
                 FileAssociation.ExecFileAssociation();
             }
-            catch
+            catch (Exception e)
             {
+                Console.Error.WriteLine(e.Message);
+                Environment.ExitCode = 1;
             }
         }
     }
