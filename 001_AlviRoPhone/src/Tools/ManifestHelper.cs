@@ -59,7 +59,7 @@ namespace AlviRo.Phone.Tools
         }
 
         /// <summary>
-        /// Throws if the resolved node is not an element, or null when App is absent.
+        /// Throws if App is absent or the resolved node is not an element.
         /// </summary>
         public static void DeleteAttribueAnyWhereUnderApp(XmlDocument document, string nodePath, string attributeName)
         {
