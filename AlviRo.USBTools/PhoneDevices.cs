@@ -1,6 +1,5 @@
 using System;
 using System.Runtime.InteropServices;
-using System.Runtime.CompilerServices;
 using System.Diagnostics.CodeAnalysis;
 using System.Windows.Forms;
 using System.Management;
@@ -30,7 +29,6 @@ namespace AlviRo.USBTools
         /// </summary>
         public bool IsQueryHooked
         {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             get
             {
                 if (m_deviceEventHandle == IntPtr.Zero)
@@ -39,7 +37,6 @@ namespace AlviRo.USBTools
             }
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public Boolean RegisterForDeviceChange(Boolean Register, IntPtr handle)
         {
             bool retValue = false;
@@ -89,7 +86,6 @@ namespace AlviRo.USBTools
             return retValue;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         [SuppressMessage("Microsoft.Design", "CA1031:DoNotCatchGeneralExceptionTypes")]
         public void ProcessWindowsMessage(ref Message m)
         {
@@ -144,7 +140,6 @@ namespace AlviRo.USBTools
 
         // Find a present USB device by its vendor and product IDs and read its properties,
         // optionally including the COM port assigned to it
-        [MethodImpl(MethodImplOptions.NoInlining)]
         [SuppressMessage("Microsoft.Design", "CA1031:DoNotCatchGeneralExceptionTypes")]
         static public Boolean GetUSBDevice(uint VID, uint PID, ref DeviceProperties DP, Boolean GetCOMPort)
         {
@@ -277,14 +272,12 @@ namespace AlviRo.USBTools
         }
 
         // Destructor
-        [MethodImpl(MethodImplOptions.NoInlining)]
         ~PhoneDevices()
         {
             // The unregister path ignores the window handle argument, so zero is passed.
             RegisterForDeviceChange(false, (IntPtr)0);
         }
         // Interface to dispose of the current event-catching device
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public void Dispose()
         {
             RegisterForDeviceChange(false, IntPtr.Zero);
@@ -365,7 +358,6 @@ namespace AlviRo.USBTools
                 [FieldOffset(8)]
                 public int Reserved;
 
-                [MethodImpl(MethodImplOptions.NoInlining)]
                 public BroadcastHeader(int deviceType)
                 {
                     Size = Marshal.SizeOf(typeof(BroadcastHeader));
@@ -480,7 +472,6 @@ namespace AlviRo.USBTools
             /// </summary>
             public Boolean Cancel, HookQueryRemove;
 
-            [MethodImpl(MethodImplOptions.NoInlining)]
             public USBDeviceEventArgs()
             {
                 this.Cancel = false;

@@ -4,7 +4,6 @@ using System.Globalization;
 using System.IO;
 using System.Collections.Generic;
 using System.Security;
-using System.Runtime.CompilerServices;
 
 using System.Windows.Forms;
 using Microsoft.SmartDevice.Connectivity;
@@ -17,7 +16,6 @@ namespace AlviRo.Phone.Tools
     {
         #region public variables
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         static WP7Program()
         {
             // These stay empty until CreateEnv runs, so call it before building local cache paths.
@@ -35,7 +33,6 @@ namespace AlviRo.Phone.Tools
 
         #region public methods
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static string CalculateIsoStorePartialFolder(XapFile _app, RemoteFileInfo _info)
         {
             String BasePath = "Publisher/" + _app.Guid + @"/LocalState";
@@ -44,7 +41,6 @@ namespace AlviRo.Phone.Tools
             return _info.Name.Remove(0, BasePath.Length).Trim(@"\".ToCharArray());
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static string CalculateLocalPathForFile(Device _device, XapFile _app, RemoteFileInfo _info)
         {
             String BasePath = Path.Combine(DIR_XAP_CACHE, _app.Guid + @"/LocalState");
@@ -57,7 +53,6 @@ namespace AlviRo.Phone.Tools
             return Path.Combine(BasePath, _info.Name.Remove(0, s2.Length).Trim("/".ToCharArray()));
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static void CopyAll(DirectoryInfo source, DirectoryInfo target)
         {
             if (!Directory.Exists(target.FullName))
@@ -78,7 +73,6 @@ namespace AlviRo.Phone.Tools
             }
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static void CreateEnv()
         {
             String pi = Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);

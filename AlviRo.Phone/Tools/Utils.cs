@@ -4,7 +4,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
 using System.IO;
 using System.Reflection;
-using System.Runtime.CompilerServices;
 using System.Xml.XPath;
 
 using Microsoft.SmartDevice.Connectivity;
@@ -28,7 +27,6 @@ namespace AlviRo.Phone.Tools
         /// Retrieves the list of devices of all platforms.
         /// </summary>
         /// <returns>list of devices</returns>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static DeviceInfo[] GetDevices()
         {
             // The result has one entry per device per platform, and is an empty array when no
@@ -56,7 +54,6 @@ namespace AlviRo.Phone.Tools
         /// <param name="applicationGenre">Application Genre.</param>
         /// <param name="iconFile">PNG icon file.</param>
         /// <param name="xapFile">The full path to the XAP file to deploy to the device.</param>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static void InstallApplication(DeviceInfo deviceInfo, Guid appGuid, Version appVersion, string applicationGenre, string iconFile, string xapFile)
         {
             var dataStoreManager = new DatastoreManager(CultureInfo.CurrentUICulture.LCID);
@@ -104,7 +101,6 @@ namespace AlviRo.Phone.Tools
         /// <param name="xapGuid">[Out parameter] The app GUID.</param>
         /// <param name="appManifestVersion">[Out parameter] The app manifest version.</param>
         /// <param name="xapPath">The XAP path.</param>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static void ReadWMAppManifestXaml(string xapPath, out Guid? xapGuid, out Version appManifestVersion)
         {
             // Both outputs are set before the try because the catch returns normally. On failure
@@ -146,7 +142,6 @@ namespace AlviRo.Phone.Tools
         /// Reads the author of the app from WMAppManifest.xml.
         /// </summary>
         /// <param name="xapPath">Xap path.</param>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static string GetAuthorByApp(string xapPath)
         {
             try
@@ -178,7 +173,6 @@ namespace AlviRo.Phone.Tools
         /// </summary>
         /// <returns>The description by app.</returns>
         /// <param name="xapPath">Xap path.</param>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static string GetDescriptionByApp(string xapPath)
         {
             try
@@ -214,7 +208,6 @@ namespace AlviRo.Phone.Tools
         /// <param name="applicationGenre">Application genre.</param>
         /// <param name="iconFile">Icon file.</param>
         /// <param name="xapFile">Xap file.</param>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static RemoteApplication MultiInstallApplication(DeviceInfo deviceInfo, Guid appGuid, string applicationGenre, string iconFile, string xapFile)
         {
             var dataStoreManager = new DatastoreManager(CultureInfo.CurrentUICulture.LCID);
@@ -243,7 +236,6 @@ namespace AlviRo.Phone.Tools
         /// Reads the title of the app from WMAppManifest.xml.
         /// </summary>
         /// <param name="xapPath">Xap path.</param>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static string GetNameByApp(string xapPath)
         {
             try
@@ -273,7 +265,6 @@ namespace AlviRo.Phone.Tools
         /// Reads the version of the app from WMAppManifest.xml.
         /// </summary>
         /// <param name="xapPath">Xap path.</param>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static string GetVersionByApp(string xapPath)
         {
             try
@@ -303,7 +294,6 @@ namespace AlviRo.Phone.Tools
         /// <summary>
         /// Extracts the game background image of the app to a temporary file.
         /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static string ExtractGameBackGroundFile(string xapPath)
         {
             try
@@ -343,7 +333,6 @@ namespace AlviRo.Phone.Tools
         /// <summary>
         /// Extracts the game icon of the app to a temporary file.
         /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static string ExtractGameIconFile(string xapPath)
         {
             try
@@ -381,7 +370,6 @@ namespace AlviRo.Phone.Tools
         /// Extracts the icon of the app to a temporary file.
         /// </summary>
         /// <param name="xapPath">Xap path.</param>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static string ExtractIconFile(string xapPath)
         {
             try
