@@ -20,7 +20,7 @@ namespace AlviRo.Phone.Tools
         {
             // These stay empty until CreateEnv runs, so call it before building local cache paths.
             APPLICATION_STARTPATH = "";
-            DIR_XAP_CACHE = ("");
+            DIR_XAP_CACHE = "";
             manager = new DatastoreManager(CultureInfo.InvariantCulture.LCID);
         }
 
@@ -45,12 +45,12 @@ namespace AlviRo.Phone.Tools
         {
             String BasePath = Path.Combine(DIR_XAP_CACHE, _app.Guid + @"/LocalState");
 
-            String s2 = ("/" + _app.Guid + @"/LocalState");
+            String remoteBasePath = "/" + _app.Guid + @"/LocalState";
             // The prefix length is removed without checking the prefix, so Name must start with
             // "/" + Guid + "/LocalState". For "/G/LocalState/a/b.txt" this gives "a/b.txt" under
             // the cache folder. Trimming the leading "/" keeps Path.Combine from treating the rest
             // as rooted and dropping BasePath.
-            return Path.Combine(BasePath, _info.Name.Remove(0, s2.Length).Trim("/".ToCharArray()));
+            return Path.Combine(BasePath, _info.Name.Remove(0, remoteBasePath.Length).Trim("/".ToCharArray()));
         }
 
         public static void CopyAll(DirectoryInfo source, DirectoryInfo target)
@@ -75,33 +75,31 @@ namespace AlviRo.Phone.Tools
 
         public static void CreateEnv()
         {
-            String pi = Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
+            String programDir = Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
+            String resourcesDir = Path.Combine(programDir, "Resources");
+            APPLICATION_STARTPATH = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "WP7XapEmu");
+            if (APPLICATION_STARTPATH == "")
+                APPLICATION_STARTPATH = programDir;
+            DIR_XAP_CACHE = Path.Combine(APPLICATION_STARTPATH, "CACHE");
+
+            if (Directory.Exists(resourcesDir) == true)
             {
-                String s1 = Path.Combine(pi, ("Resources"));
-                APPLICATION_STARTPATH = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), ("WP7XapEmu"));
-                if (APPLICATION_STARTPATH == (""))
-                    APPLICATION_STARTPATH = pi;
-                DIR_XAP_CACHE = Path.Combine(APPLICATION_STARTPATH, ("CACHE"));
-
-                if (Directory.Exists(s1) == true)
+                // The copy runs before the delete, so the resources already live in the cache
+                // if removing the source fails. That failure is ignored.
+                CopyAll(new DirectoryInfo(resourcesDir), new DirectoryInfo(DIR_XAP_CACHE));
+                try
                 {
-                    // The copy runs before the delete, so the resources already live in the cache
-                    // if removing the source fails. That failure is ignored.
-                    CopyAll(new DirectoryInfo(s1), new DirectoryInfo(DIR_XAP_CACHE));
-                    try
-                    {
-                        Directory.Delete(s1, true);
-                    }
-                    catch
-                    {
-                    }
+                    Directory.Delete(resourcesDir, true);
                 }
-
-                // The cache folder exists after this even when there were no resources to move.
-                if (Directory.Exists(DIR_XAP_CACHE) == false)
+                catch
                 {
-                    Directory.CreateDirectory(DIR_XAP_CACHE);
                 }
+            }
+
+            // The cache folder exists after this even when there were no resources to move.
+            if (Directory.Exists(DIR_XAP_CACHE) == false)
+            {
+                Directory.CreateDirectory(DIR_XAP_CACHE);
             }
         }
 
