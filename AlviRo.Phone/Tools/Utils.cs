@@ -113,27 +113,27 @@ namespace AlviRo.Phone.Tools
             {
                 using (FileStream fs = new FileStream(xapPath, FileMode.Open, FileAccess.Read))
                 {
-                    var zip1 = new ZipArchive(fs);
-                    using (Stream wmAppManifeststream = zip1.GetFileStream("WMAppManifest.xml"))
+                    var zip = new ZipArchive(fs);
+                    using (Stream wmAppManifeststream = zip.GetFileStream(ManifestFileName))
                     {
                         var xpath = new XPathDocument(wmAppManifeststream);
                         XPathNavigator nav = xpath.CreateNavigator();
 
-                        XPathNavigator appNode = nav.SelectSingleNode("//App");
+                        XPathNavigator appNode = nav.SelectSingleNode(AppNodeXPath);
                         // ProductID must parse as a GUID; a missing or malformed value throws
                         // FormatException, and the catch leaves xapGuid at Guid.Empty.
-                        xapGuid = new Guid(appNode.GetAttribute("ProductID", string.Empty));
+                        xapGuid = new Guid(appNode.GetAttribute(ProductIdAttribute, string.Empty));
 
                         // MoveToFirstChild takes the root navigator to the document element, so
                         // AppPlatformVersion is read from that element, not from the App node. A
                         // value such as "7.1" gives Version 7.1; an absent attribute makes the
                         // constructor throw and leaves appManifestVersion null.
                         nav.MoveToFirstChild();
-                        appManifestVersion = new Version(nav.GetAttribute("AppPlatformVersion", string.Empty));
+                        appManifestVersion = new Version(nav.GetAttribute(AppPlatformVersionAttribute, string.Empty));
                     }
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
         }
@@ -148,21 +148,21 @@ namespace AlviRo.Phone.Tools
             {
                 using (FileStream fs = new FileStream(xapPath, FileMode.Open, FileAccess.Read))
                 {
-                    var zip1 = new ZipArchive(fs);
+                    var zip = new ZipArchive(fs);
 
-                    using (Stream wmAppManifestStream = zip1.GetFileStream("WMAppManifest.xml"))
+                    using (Stream wmAppManifestStream = zip.GetFileStream(ManifestFileName))
                     {
                         var xPath = new XPathDocument(wmAppManifestStream);
                         XPathNavigator nav = xPath.CreateNavigator();
 
-                        XPathNavigator appNode = nav.SelectSingleNode("//App");
+                        XPathNavigator appNode = nav.SelectSingleNode(AppNodeXPath);
                         // An absent Author attribute yields an empty string. A missing file,
                         // manifest or App node yields null from the catch.
                         return appNode.GetAttribute("Author", string.Empty);
                     }
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return null;
             }
@@ -179,21 +179,21 @@ namespace AlviRo.Phone.Tools
             {
                 using (FileStream fs = new FileStream(xapPath, FileMode.Open, FileAccess.Read))
                 {
-                    var zip1 = new ZipArchive(fs);
+                    var zip = new ZipArchive(fs);
 
-                    using (Stream wmAppManifestStream = zip1.GetFileStream("WMAppManifest.xml"))
+                    using (Stream wmAppManifestStream = zip.GetFileStream(ManifestFileName))
                     {
                         var xPath = new XPathDocument(wmAppManifestStream);
                         XPathNavigator nav = xPath.CreateNavigator();
 
-                        XPathNavigator appNode = nav.SelectSingleNode("//App");
+                        XPathNavigator appNode = nav.SelectSingleNode(AppNodeXPath);
                         // As with the author, an absent Description gives an empty string and any
                         // failure gives null.
                         return appNode.GetAttribute("Description", string.Empty);
                     }
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return null;
             }
@@ -228,8 +228,7 @@ namespace AlviRo.Phone.Tools
                 remoteApp.Uninstall();
             }
 
-            RemoteApplication remote = device.InstallApplication(appGuid, appGuid, applicationGenre, iconFile, xapFile);
-            return remote;
+            return device.InstallApplication(appGuid, appGuid, applicationGenre, iconFile, xapFile);
         }
 
         /// <summary>
@@ -242,20 +241,20 @@ namespace AlviRo.Phone.Tools
             {
                 using (FileStream fs = new FileStream(xapPath, FileMode.Open, FileAccess.Read))
                 {
-                    var zip1 = new ZipArchive(fs);
+                    var zip = new ZipArchive(fs);
 
-                    using (Stream wmAppManifestStream = zip1.GetFileStream("WMAppManifest.xml"))
+                    using (Stream wmAppManifestStream = zip.GetFileStream(ManifestFileName))
                     {
                         var xPath = new XPathDocument(wmAppManifestStream);
                         XPathNavigator nav = xPath.CreateNavigator();
 
-                        XPathNavigator appNode = nav.SelectSingleNode("//App");
+                        XPathNavigator appNode = nav.SelectSingleNode(AppNodeXPath);
                         // An absent Title gives an empty string and any failure gives null.
                         return appNode.GetAttribute("Title", string.Empty);
                     }
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return null;
             }
@@ -271,21 +270,21 @@ namespace AlviRo.Phone.Tools
             {
                 using (FileStream fs = new FileStream(xapPath, FileMode.Open, FileAccess.Read))
                 {
-                    var zip1 = new ZipArchive(fs);
+                    var zip = new ZipArchive(fs);
 
-                    using (Stream wmAppManifestStream = zip1.GetFileStream("WMAppManifest.xml"))
+                    using (Stream wmAppManifestStream = zip.GetFileStream(ManifestFileName))
                     {
                         var xPath = new XPathDocument(wmAppManifestStream);
                         XPathNavigator nav = xPath.CreateNavigator();
 
-                        XPathNavigator appNode = nav.SelectSingleNode("//App");
+                        XPathNavigator appNode = nav.SelectSingleNode(AppNodeXPath);
                         // The version is returned as the raw attribute text, unparsed; an absent
                         // attribute gives an empty string and any failure gives null.
                         return appNode.GetAttribute("Version", string.Empty);
                     }
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return null;
             }
@@ -300,10 +299,10 @@ namespace AlviRo.Phone.Tools
             {
                 using (FileStream fs = new FileStream(xapPath, FileMode.Open, FileAccess.Read))
                 {
-                    var zip1 = new ZipArchive(fs);
+                    var zip = new ZipArchive(fs);
                     // A null stream means the package has no Background.png, so the default image
                     // embedded in this assembly is used instead.
-                    Stream stream = zip1.GetFileStream("Background.png");
+                    Stream stream = zip.GetFileStream("Background.png");
 
                     if (stream == null)
                     {
@@ -322,7 +321,7 @@ namespace AlviRo.Phone.Tools
                     return tempFilePath;
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 // Any failure, including a missing package or a missing embedded resource, returns
                 // null.
@@ -339,10 +338,10 @@ namespace AlviRo.Phone.Tools
             {
                 using (FileStream fs = new FileStream(xapPath, FileMode.Open, FileAccess.Read))
                 {
-                    var zip1 = new ZipArchive(fs);
+                    var zip = new ZipArchive(fs);
                     // Without ApplicationGameIcon.png in the package, the embedded default game
                     // icon is copied instead.
-                    Stream stream = zip1.GetFileStream("ApplicationGameIcon.png");
+                    Stream stream = zip.GetFileStream("ApplicationGameIcon.png");
 
                     if (stream == null)
                     {
@@ -360,7 +359,7 @@ namespace AlviRo.Phone.Tools
                     return tempFilePath;
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return null;
             }
@@ -376,10 +375,10 @@ namespace AlviRo.Phone.Tools
             {
                 using (FileStream fs = new FileStream(xapPath, FileMode.Open, FileAccess.Read))
                 {
-                    var zip1 = new ZipArchive(fs);
+                    var zip = new ZipArchive(fs);
                     // Without ApplicationIcon.png in the package, the embedded default icon is
                     // copied instead.
-                    Stream stream = zip1.GetFileStream(ApplicationIconFileName);
+                    Stream stream = zip.GetFileStream(ApplicationIconFileName);
 
                     if (stream == null)
                     {
@@ -397,7 +396,7 @@ namespace AlviRo.Phone.Tools
                     return tempFilePath;
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return null;
             }
