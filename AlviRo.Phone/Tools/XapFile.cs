@@ -86,8 +86,8 @@ namespace AlviRo.Phone.Tools
                     {
                         // Entry names use forward slashes; Path.Combine keeps any ".." parts,
                         // which IsInsideFolder resolves below.
-                        string uncompressedDir = System.IO.Path.Combine(FilePath, Path.GetDirectoryName(file.Name));
-                        string uncompressedPath = System.IO.Path.Combine(uncompressedDir, Path.GetFileName(file.Name));
+                        string uncompressedDir = Path.Combine(FilePath, Path.GetDirectoryName(file.Name));
+                        string uncompressedPath = Path.Combine(uncompressedDir, Path.GetFileName(file.Name));
 
                         // need to create the directories first
                         if ((Path.GetFileName(file.Name).ToLower().EndsWith(".xml") || Path.GetFileName(file.Name).ToLower().EndsWith(".dll") || Path.GetFileName(file.Name).ToLower().EndsWith(".png") || Path.GetFileName(file.Name).ToLower().EndsWith(".wav"))
@@ -152,8 +152,8 @@ namespace AlviRo.Phone.Tools
 			{
 				// Only called when neither manifest is in the cache; ReadManifest below reads
 				// whatever is there afterwards.
-				MarketplaceAccess axs = new MarketplaceAccess();
-				axs.SaveApplicationData(productId);
+				MarketplaceAccess marketplace = new MarketplaceAccess();
+				marketplace.SaveApplicationData(productId);
 			}
             // Without any manifest, the properties are set through their setters, so the interface
             // is notified of both values.
@@ -205,7 +205,7 @@ namespace AlviRo.Phone.Tools
 		private bool ReadManifest(string folder)
 		{
 			// WMAppManifest.xml - user generated xap
-			// WAppManifest.Marketplace.xml - free from marketplace
+			// WMAppManifest.Marketplace.xml - free from marketplace
 			// find the manifest file, if not leave
 			string manifestFile = Path.Combine(folder, "WMAppManifest.xml");
 			// WMAppManifest.xml wins when both manifests exist; false is returned only when
@@ -310,7 +310,7 @@ namespace AlviRo.Phone.Tools
 										// TotalSize is a byte count; Convert.ToInt64 throws on
 										// empty or non-numeric text, and the exception leaves this
 										// method.
-										_packageSize = ByteFormatter.ToString((Convert.ToInt64(appNode.InnerText))); // bytes 
+										_packageSize = ByteFormatter.ToString(Convert.ToInt64(appNode.InnerText)); // bytes 
 										break;
 									case "ClientType":
 										// Xbox, WP
