@@ -37,13 +37,12 @@ namespace AlviRo.Phone.Tools
         private bool LoadApplicationInfoFromString(string str, Guid appid, bool loadImage)
         {
             // save
-            string strResult = str;
             string cachedir = GetCachePath(appid);
             if (!Directory.Exists(cachedir))
             {
                 Directory.CreateDirectory(cachedir);
             }
-            File.WriteAllText(Path.Combine(cachedir, "app.xml"), strResult);
+            File.WriteAllText(Path.Combine(cachedir, "app.xml"), str);
             
             // parse
             XmlDocument xmldoc = null;
@@ -53,7 +52,7 @@ namespace AlviRo.Phone.Tools
             {
                 xmldoc = new XmlDocument();
                 xmldoc.XmlResolver = null;
-                xmldoc.LoadXml(strResult);
+                xmldoc.LoadXml(str);
             }
             catch (Exception)
             {
@@ -159,11 +158,11 @@ namespace AlviRo.Phone.Tools
             }
         }
 
-        private bool DownloadIconImage(string imgFilePath, string saveFilePath)
+        private bool DownloadIconImage(string imageUrl, string saveFilePath)
         {
             try
             {
-                var request = (HttpWebRequest)WebRequest.Create(imgFilePath);
+                var request = (HttpWebRequest)WebRequest.Create(imageUrl);
                 request.Method = "GET";
                 byte[] body;
                 using (WebResponse response = request.GetResponse())
