@@ -58,9 +58,9 @@ namespace AlviRo.Phone.XmlPaths
 
         /// <summary>
         /// Like NavigateToPath, but when a child is missing it moves to the same-index segment of
-        /// tmpStr instead, which must have at least as many segments.
+        /// fallbackPath instead, which must have at least as many segments.
         /// </summary>
-        public static void NavigateOrInsertPath(XPathNavigator nav, string path, string tmpStr)
+        public static void NavigateOrInsertPath(XPathNavigator nav, string path, string fallbackPath)
         {
             string[] folders = path.Split('/');
             int index = folders.Length - 1;
@@ -88,8 +88,8 @@ namespace AlviRo.Phone.XmlPaths
                         ++index;
                     else
                     {
-                        string[] copyFolders = tmpStr.Split('/');
-                        if (!nav.MoveToChild(copyFolders[index + 1], string.Empty))
+                        string[] fallbackFolders = fallbackPath.Split('/');
+                        if (!nav.MoveToChild(fallbackFolders[index + 1], string.Empty))
                             return;
                         ++index;
                     }
