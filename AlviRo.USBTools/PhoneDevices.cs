@@ -45,17 +45,16 @@ namespace AlviRo.USBTools
                 long error; // Error log
 
                 // Setup the packet structure
-                NativeMethods.DeviceNotificationFilter useMe = new NativeMethods.DeviceNotificationFilter();
+                NativeMethods.DeviceNotificationFilter filter = new NativeMethods.DeviceNotificationFilter();
                 // The size includes the GUID bytes and the name buffer. Windows reads the first
                 // field to learn how much of the structure to use.
-                int size = Marshal.SizeOf(useMe);
-                useMe.Size = size;
-                useMe.DeviceType = (int)NativeMethods.DeviceBroadcastType.DBT_DEVTYP_DEVICEINTERFACE;
+                int size = Marshal.SizeOf(filter);
+                filter.Size = size;
+                filter.DeviceType = (int)NativeMethods.DeviceBroadcastType.DBT_DEVTYP_DEVICEINTERFACE;
 
                 // Make space for the notification - allocate memory for the notification filter structure
-                IntPtr buffer = IntPtr.Zero;
-                buffer = Marshal.AllocHGlobal(size);
-                Marshal.StructureToPtr(useMe, buffer, true);
+                IntPtr buffer = Marshal.AllocHGlobal(size);
+                Marshal.StructureToPtr(filter, buffer, true);
 
                 // Register the window for notifications of all device interface classes
                 m_deviceEventHandle = NativeMethods.RegisterDeviceNotification(handle, buffer, 4); // DEVICE_NOTIFY_ALL_INTERFACE_CLASSES
@@ -144,14 +143,14 @@ namespace AlviRo.USBTools
         static public Boolean GetUSBDevice(uint VID, uint PID, ref DeviceProperties DP, Boolean GetCOMPort)
         {
             IntPtr detailDataBuffer = Marshal.AllocHGlobal(MAX_STRING);
-            IntPtr classGuid = IntPtr.Zero;
+            IntPtr deviceInfoSet = IntPtr.Zero;
             Boolean found = false;
 
             // Get the list of present devices, then walk it with SetupDiEnumDeviceInfo
             // looking for a device whose hardware ID matches.
             try
             {
-                string sguid = Guids.USBDevice;
+                string enumerator = Guids.USBDevice;
                 // Builds the hardware ID fragment. For example, VID 0x4E8 and PID 0x6860 give
                 // "VID_04E8&PID_6860", which becomes "vid_04e8&pid_6860" after lowering. X4 pads
                 // each number to four hex digits, so it lines up with the form Windows uses in
@@ -161,8 +160,8 @@ namespace AlviRo.USBTools
                 // The flags are DIGCF_PRESENT (2) and DIGCF_ALLCLASSES (4), so only connected
                 // devices are listed, across all setup classes. The enumerator string narrows the
                 // list to that bus.
-                classGuid = NativeMethods.SetupDiGetClassDevs(IntPtr.Zero, sguid, IntPtr.Zero, 6); // DIGCF_PRESENT | DIGCF_ALLCLASSES
-                if (classGuid.ToInt64() == INVALID_HANDLE_VALUE)
+                deviceInfoSet = NativeMethods.SetupDiGetClassDevs(IntPtr.Zero, enumerator, IntPtr.Zero, 6); // DIGCF_PRESENT | DIGCF_ALLCLASSES
+                if (deviceInfoSet.ToInt64() == INVALID_HANDLE_VALUE)
                     return false;
 
                 bool hasNext = true;
@@ -177,22 +176,22 @@ namespace AlviRo.USBTools
                     // call rejects the structure.
                     info.Size = (uint)Marshal.SizeOf(info);
 
-                    hasNext = NativeMethods.SetupDiEnumDeviceInfo(classGuid, iter, ref info);
+                    hasNext = NativeMethods.SetupDiEnumDeviceInfo(deviceInfoSet, iter, ref info);
                     if (hasNext)
                     {
                         // This first call passes no buffer and a size of zero only to learn the
                         // required size. It is expected to fail with ERROR_INSUFFICIENT_BUFFER.
                         // Any other error, such as a device with no hardware ID, skips the device.
-                        NativeMethods.SetupDiGetDeviceRegistryProperty(classGuid, ref info, 1, ref type, IntPtr.Zero, 0, ref size); // SPDRP_HARDWAREID
-                        NativeMethods.Win32Error rt = (NativeMethods.Win32Error)Marshal.GetLastWin32Error();
-                        if (rt == NativeMethods.Win32Error.ERROR_INSUFFICIENT_BUFFER)
+                        NativeMethods.SetupDiGetDeviceRegistryProperty(deviceInfoSet, ref info, 1, ref type, IntPtr.Zero, 0, ref size); // SPDRP_HARDWAREID
+                        NativeMethods.Win32Error lastError = (NativeMethods.Win32Error)Marshal.GetLastWin32Error();
+                        if (lastError == NativeMethods.Win32Error.ERROR_INSUFFICIENT_BUFFER)
                         {
                             // The required size is in bytes and is compared with the buffer's byte
                             // size. An ID too long for the buffer means this device is treated as
                             // not matching.
                             if (size > MAX_STRING)
                                 found = false;
-                            else if (NativeMethods.SetupDiGetDeviceRegistryProperty(classGuid, ref info, 1, ref type, detailDataBuffer, MAX_STRING, ref size))
+                            else if (NativeMethods.SetupDiGetDeviceRegistryProperty(deviceInfoSet, ref info, 1, ref type, detailDataBuffer, MAX_STRING, ref size))
                             {
                                 // The hardware ID property is a list of null-separated strings,
                                 // and this read stops at the first null. Only the first, most
@@ -209,35 +208,35 @@ namespace AlviRo.USBTools
                                     // Every property read below reuses the same buffer, and each
                                     // read overwrites the last. If a read fails, the matching DP
                                     // field keeps whatever value the caller passed in.
-                                    if (NativeMethods.SetupDiGetDeviceRegistryProperty(classGuid, ref info, 12, ref type, detailDataBuffer, MAX_STRING, ref size)) // SPDRP_FRIENDLYNAME
+                                    if (NativeMethods.SetupDiGetDeviceRegistryProperty(deviceInfoSet, ref info, 12, ref type, detailDataBuffer, MAX_STRING, ref size)) // SPDRP_FRIENDLYNAME
                                         DP.FriendlyName = Marshal.PtrToStringAuto(detailDataBuffer);
-                                    if (NativeMethods.SetupDiGetDeviceRegistryProperty(classGuid, ref info, 25, ref type, detailDataBuffer, MAX_STRING, ref size)) // SPDRP_DEVTYPE
+                                    if (NativeMethods.SetupDiGetDeviceRegistryProperty(deviceInfoSet, ref info, 25, ref type, detailDataBuffer, MAX_STRING, ref size)) // SPDRP_DEVTYPE
                                         DP.DeviceType = Marshal.PtrToStringAuto(detailDataBuffer);
-                                    if (NativeMethods.SetupDiGetDeviceRegistryProperty(classGuid, ref info, 7, ref type, detailDataBuffer, MAX_STRING, ref size)) // SPDRP_CLASS
+                                    if (NativeMethods.SetupDiGetDeviceRegistryProperty(deviceInfoSet, ref info, 7, ref type, detailDataBuffer, MAX_STRING, ref size)) // SPDRP_CLASS
                                         DP.DeviceClass = Marshal.PtrToStringAuto(detailDataBuffer);
-                                    if (NativeMethods.SetupDiGetDeviceRegistryProperty(classGuid, ref info, 11, ref type, detailDataBuffer, MAX_STRING, ref size)) // SPDRP_MFG
+                                    if (NativeMethods.SetupDiGetDeviceRegistryProperty(deviceInfoSet, ref info, 11, ref type, detailDataBuffer, MAX_STRING, ref size)) // SPDRP_MFG
                                         DP.DeviceManufacturer = Marshal.PtrToStringAuto(detailDataBuffer);
-                                    if (NativeMethods.SetupDiGetDeviceRegistryProperty(classGuid, ref info, 13, ref type, detailDataBuffer, MAX_STRING, ref size)) // SPDRP_LOCATION_INFORMATION
+                                    if (NativeMethods.SetupDiGetDeviceRegistryProperty(deviceInfoSet, ref info, 13, ref type, detailDataBuffer, MAX_STRING, ref size)) // SPDRP_LOCATION_INFORMATION
                                         DP.DeviceLocation = Marshal.PtrToStringAuto(detailDataBuffer);
-                                    if (NativeMethods.SetupDiGetDeviceRegistryProperty(classGuid, ref info, 35, ref type, detailDataBuffer, MAX_STRING, ref size)) // SPDRP_LOCATION_PATHS
+                                    if (NativeMethods.SetupDiGetDeviceRegistryProperty(deviceInfoSet, ref info, 35, ref type, detailDataBuffer, MAX_STRING, ref size)) // SPDRP_LOCATION_PATHS
                                         DP.DevicePath = Marshal.PtrToStringAuto(detailDataBuffer);
-                                    if (NativeMethods.SetupDiGetDeviceRegistryProperty(classGuid, ref info, 14, ref type, detailDataBuffer, MAX_STRING, ref size)) // SPDRP_PHYSICAL_DEVICE_OBJECT_NAME
+                                    if (NativeMethods.SetupDiGetDeviceRegistryProperty(deviceInfoSet, ref info, 14, ref type, detailDataBuffer, MAX_STRING, ref size)) // SPDRP_PHYSICAL_DEVICE_OBJECT_NAME
                                         DP.DevicePhysicalObjectName = Marshal.PtrToStringAuto(detailDataBuffer);
-                                    if (NativeMethods.SetupDiGetDeviceRegistryProperty(classGuid, ref info, 0, ref type, detailDataBuffer, MAX_STRING, ref size)) // SPDRP_DEVICEDESC
+                                    if (NativeMethods.SetupDiGetDeviceRegistryProperty(deviceInfoSet, ref info, 0, ref type, detailDataBuffer, MAX_STRING, ref size)) // SPDRP_DEVICEDESC
                                         DP.DeviceDescription = Marshal.PtrToStringAuto(detailDataBuffer);
                                     if (GetCOMPort)
                                     {
                                         // Read the port name from the device's hardware registry key
-                                        IntPtr hDevRegKey = NativeMethods.SetupDiOpenDevRegKey(classGuid, ref info, 1, 0x0, 1, 0x20019); // DICS_FLAG_GLOBAL, DIREG_DEV, KEY_READ
+                                        IntPtr hDevRegKey = NativeMethods.SetupDiOpenDevRegKey(deviceInfoSet, ref info, 1, 0x0, 1, 0x20019); // DICS_FLAG_GLOBAL, DIREG_DEV, KEY_READ
                                         if (hDevRegKey.ToInt64() == INVALID_HANDLE_VALUE)
                                             break;
-                                        uint type2;
+                                        uint valueType;
                                         StringBuilder sb = new StringBuilder(MAX_STRING);
                                         uint capacity = (uint)sb.Capacity;
                                         // A return of 0 is ERROR_SUCCESS. On any other result
                                         // COMPort is left unchanged.
-                                        int result0 = NativeMethods.RegQueryValueExW(hDevRegKey, "PortName", 0, out type2, sb, ref capacity);
-                                        if (result0 == 0)
+                                        int result = NativeMethods.RegQueryValueExW(hDevRegKey, "PortName", 0, out valueType, sb, ref capacity);
+                                        if (result == 0)
                                             DP.COMPort = sb.ToString();
                                         NativeMethods.RegCloseKey(hDevRegKey);
                                     }
@@ -266,7 +265,7 @@ namespace AlviRo.USBTools
             finally
             {
                 // Call the native extension library to destroy the targeted device info list
-                NativeMethods.SetupDiDestroyDeviceInfoList(classGuid);
+                NativeMethods.SetupDiDestroyDeviceInfoList(deviceInfoSet);
                 Marshal.FreeHGlobal(detailDataBuffer);
             }
         }
@@ -275,7 +274,7 @@ namespace AlviRo.USBTools
         ~PhoneDevices()
         {
             // The unregister path ignores the window handle argument, so zero is passed.
-            RegisterForDeviceChange(false, (IntPtr)0);
+            RegisterForDeviceChange(false, IntPtr.Zero);
         }
         // Interface to dispose of the current event-catching device
         public void Dispose()
