@@ -79,7 +79,7 @@ namespace RegFileAssociation
         /// </summary>
         private static void SetAlviRoXap()
         {
-            RegistryKey subXapKey = Registry.ClassesRoot.CreateSubKey("alviro.xap");           
+            RegistryKey subXapKey = Registry.ClassesRoot.CreateSubKey(PROGID);           
 
             /// 类的简单描述，当乐数据包
             subXapKey.SetValue(null, "Windows Phone 应用程序包");
@@ -151,13 +151,13 @@ namespace RegFileAssociation
         private static void SetXap()
         {
             RegistryKey subXapKey = Registry.ClassesRoot.CreateSubKey(".xap");
-            subXapKey.SetValue(null, "alviro.xap");
+            subXapKey.SetValue(null, PROGID);
             subXapKey.SetValue("Treatment", 1);
             subXapKey.SetValue("TypeOverlay", "");
 
-            RegistryKey subSheelKey = subXapKey.CreateSubKey("shellex");
-            subSheelKey.CreateSubKey("{8895b1c6-b41f-4c1c-a562-0d564250836f}").SetValue(null, "{54fbced6-1086-4966-b1af-1091bc939c80}");
-            subSheelKey.CreateSubKey("{e357fccd-a995-4576-b01f-234630154e96}").SetValue(null, "{4180cd3b-4e73-40c7-8a22-92202837d23e}");
+            RegistryKey subShellexKey = subXapKey.CreateSubKey("shellex");
+            subShellexKey.CreateSubKey("{8895b1c6-b41f-4c1c-a562-0d564250836f}").SetValue(null, "{54fbced6-1086-4966-b1af-1091bc939c80}");
+            subShellexKey.CreateSubKey("{e357fccd-a995-4576-b01f-234630154e96}").SetValue(null, "{4180cd3b-4e73-40c7-8a22-92202837d23e}");
 
             //快捷方式
             RegistryKey subKeyshell = subXapKey.CreateSubKey("shell").CreateSubKey("XDeploy");
